@@ -100,6 +100,7 @@ public class BrandBDivDevice : BrandDevice
 		DevIn = new GetCmd (4096);
 		DevEvent = new GetCmd (256);
 		m_EvtArgs = new BDivEventArgs ();
+		m_Type = DeviceId.DTYP_BDiv;
         UCAL = 0;
 		SCAL = 0;
 		m_FactoryCAL = 0;
@@ -246,7 +247,7 @@ public class BrandBDivDevice : BrandDevice
 						m_FwWAM_main = (ushort) ReadGetArgument(In.Arguments, 1, 2);
 						m_FwWAM_sub = (ushort) ReadGetArgument(In.Arguments, 1, 3);
 						Console.WriteLine("Firmware AAE:{0}.{1:N2}; WAM:{2}.{3:N2}", m_FwAAE_main, m_FwAAE_sub, m_FwWAM_main, m_FwWAM_sub);
-						m_EvtArgs.EventType = BDivCallback.CB_FactoryCAL;
+						m_EvtArgs.EventType = BDivCallback.CB_Firmware;
 						break;
 
 					case (int) BDivCodes.GET_KEYS:
@@ -287,9 +288,7 @@ public class BrandBDivDevice : BrandDevice
 								m_EvtArgs.dValue = (double) m_APO;
 								break;
 							case BDivCallback.CB_GoodLaboratoryPraxis:
-								// m_GLPy already includes 2000 from above, so this adds it a
-								// second time.
-								m_EvtArgs.sValue = (string) m_GLPm.ToString() + "-" + Convert.ToString(m_GLPy + 2000);
+								m_EvtArgs.sValue = (string) m_GLPm.ToString() + "-" + Convert.ToString(m_GLPy);
 								break;
 							case BDivCallback.CB_Lifespan:
 								m_EvtArgs.dValue = m_Lifespan;
@@ -1110,7 +1109,7 @@ public class BrandBDivDevice : BrandDevice
 	{
 		GetSensorPiston();
 		if(WaitReady())
-			SerNum = m_SerialNumber.TrimEnd('\0', 'ÿ');
+			SerNum = m_EvtArgs.sValue;
 		else
 			SerNum = "";
 	}
@@ -1133,7 +1132,7 @@ public class BrandBDivDevice : BrandDevice
 	public void GetTypeAndDP()
 	{
 		m_BDivCallback = BDivCallback.CB_DeviceType;
-		OutportGetCommand((ushort) BDivCodes.GET_SYSTEM);
+		OutportGetCommand((ushort) BDivCodes.GET_KEYS);
 	}
 
 	public void GetTypeAndDP(out uint TypeAndDP)
@@ -1314,6 +1313,7 @@ public BDivConstants Constants
 			m_Constants.FwAAE		= "V" + m_FwAAE_main.ToString() + "." + m_FwAAE_sub.ToString("D2");;
 			m_Constants.FwWAM		= "V" + m_FwWAM_main.ToString() + "." + m_FwWAM_sub.ToString("D2");;
 			m_Constants.NVml		= "NV" + m_Nennvolumen.ToString();
+			m_Constants.APOmin		= m_APO;
 			// Nominal volume divided by 25 maps 25, 50 and 100 to indices 1, 2 and 4, and 10 to 0.
 			// Index 4 is then folded to 3 to match the order of NV_Types.
 			m_Constants.NVindex	    = (short) (m_Nennvolumen/25);

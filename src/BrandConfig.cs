@@ -69,8 +69,7 @@ namespace BRAND
             }
             catch (System.ArgumentException)
             {
-                // m_PathAndName was set to null above, so the message shows an empty name.
-                m_CfgError = "Ungültiger Pfad- und/oder Dateiname.\nName: \"" + m_PathAndName + "\"";
+                m_CfgError = "Ungültiger Pfad- und/oder Dateiname.\nName: \"" + PathAndName + "\"";
                 return 0;
             }
             catch

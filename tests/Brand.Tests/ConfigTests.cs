@@ -80,6 +80,10 @@ namespace BRAND.Tests
 
             Assert.False(new BrandConfig().SaveConfiguration(Path.Combine(m_Dir, "Unloaded.Evm"), true));
             Assert.False(File.Exists(Path.Combine(m_Dir, "Unloaded.Evm")));
+
+            string invalid = "bad\0name.Evm";
+            Assert.Equal(0, config.LoadConfiguration(invalid));
+            Assert.Contains(invalid, config.ErrorString);
         }
 
         [Fact]
