@@ -19,6 +19,9 @@ namespace BRAND.StandIn
         const int TIOCM_DTR = 0x002;
         const int O_RDWR = 2, O_NOCTTY = 0x100;
         const int TypeBits = 0x40 | 0x01 | 0x02 | 0x04;
+        // Zeit eines Blocks auf der Leitung (9600 Baud, etwa 1 ms je Byte): vorher antwortet
+        // auch das Gerät nicht.
+        const int LineMs = 10;
 
         [DllImport("libc", SetLastError = true)]
         static extern int posix_openpt(int flags);
@@ -250,6 +253,7 @@ namespace BRAND.StandIn
             {
                 if (!m_On)
                     return;
+                Thread.Sleep(LineMs);
                 byte check = ETX;
                 foreach (byte b in body)
                     check ^= b;
@@ -275,6 +279,7 @@ namespace BRAND.StandIn
             {
                 if (!m_On)
                     return;
+                Thread.Sleep(LineMs);
                 byte[] data = null;
                 if (code.Length == 3 && int.TryParse(code, out int nr))
                     data = Reply(nr);
