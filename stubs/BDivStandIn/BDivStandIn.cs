@@ -394,7 +394,7 @@ namespace BRAND.StandIn
                     break;
                 case 116:   // SET_GLP: Wert + 1 Monate ab heute, unter 0 kein Prüftermin
                     int months = int.Parse(values[0]);
-                    DateTime date = DateTime.Today.AddMonths(Math.Max(months, 0) + 1);
+                    DateTime date = DateTime.Today.AddMonths(months + 1);
                     m_GlpYear = months < 0 ? 0 : date.Year - 2000;
                     m_GlpMonth = months < 0 ? 0 : date.Month;
                     break;
