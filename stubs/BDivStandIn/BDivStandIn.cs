@@ -281,14 +281,12 @@ namespace BRAND.StandIn
                     return;
                 Thread.Sleep(LineMs);
                 byte[] data = null;
-                if (code.Length == 3 && int.TryParse(code, out int nr))
-                    data = Reply(nr);
-                if (data == null)
+                if (code.Length != 3 || !int.TryParse(code, out int nr) || (data = Reply(nr)) == null)
                 {
                     Send(NAK);
                     return;
                 }
-                List<byte> bytes = Block(int.Parse(code), data);
+                List<byte> bytes = Block(nr, data);
                 bytes.Insert(0, ACK);
                 bytes.Add(RDY);
                 Send(bytes.ToArray());
