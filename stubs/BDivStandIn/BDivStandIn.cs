@@ -139,11 +139,11 @@ namespace BRAND.StandIn
             }
         }
         /// <summary>
-        /// 02 d d d = HEX 03 BCC; BCC is 0x03 XOR the code digits, '=' and HEX.
+        /// lead, 02 d d d = HEX 03 BCC, RDY; BCC is 0x03 XOR the code digits, '=' and HEX.
         /// </summary>
-        static List<byte> Block(int code, byte[] data)
+        static byte[] Block(byte lead, int code, byte[] data)
         {
-            List<byte> block = new() { STX };
+            List<byte> block = new() { lead, STX };
             byte bcc = ETX;
             foreach (char c in code.ToString("D3") + "=" + Convert.ToHexString(data))
             {
@@ -152,16 +152,14 @@ namespace BRAND.StandIn
             }
             block.Add(ETX);
             block.Add(bcc);
-            return block;
+            block.Add(RDY);
+            return block.ToArray();
         }
         void SendEvent(int code, byte[] data)
         {
             if (!m_On || !m_Dtr)
                 return;
-            List<byte> bytes = Block(code, data);
-            bytes.Insert(0, EVT);
-            bytes.Add(RDY);
-            Send(bytes.ToArray());
+            Send(Block(EVT, code, data));
         }
 
         void WatchDtr()
@@ -286,10 +284,7 @@ namespace BRAND.StandIn
                     Send(NAK);
                     return;
                 }
-                List<byte> bytes = Block(nr, data);
-                bytes.Insert(0, ACK);
-                bytes.Add(RDY);
-                Send(bytes.ToArray());
+                Send(Block(ACK, nr, data));
             }
         }
 
