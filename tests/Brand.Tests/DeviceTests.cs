@@ -31,10 +31,7 @@ namespace BRAND.Tests
         {
             m_StandIn = new BDivStandIn(m_Port);
             m_Device = new BrandBDivDevice(m_Port);
-            m_Device.NewAction += (sender, e) => m_Events.Add(new BDivEventArgs
-            {
-                EventType = e.EventType, MenuId = e.MenuId, iValue = e.iValue, dValue = e.dValue, sValue = e.sValue
-            });
+            m_Device.NewAction += Record;
         }
         public void Dispose()
         {
@@ -42,6 +39,13 @@ namespace BRAND.Tests
             m_StandIn.Dispose();
         }
 
+        void Record(object sender, BDivEventArgs e)
+        {
+            m_Events.Add(new BDivEventArgs
+            {
+                EventType = e.EventType, MenuId = e.MenuId, iValue = e.iValue, dValue = e.dValue, sValue = e.sValue
+            });
+        }
         BDivEventArgs Next(BDivCallback type)
         {
             while (m_Events.TryTake(out BDivEventArgs e, 5000))
@@ -126,7 +130,7 @@ namespace BRAND.Tests
         {
             m_Device.Disconnect();
             GlpDevice device = new(m_Port);
-            device.NewAction += (sender, e) => m_Events.Add(new BDivEventArgs { EventType = e.EventType, sValue = e.sValue });
+            device.NewAction += Record;
             try
             {
                 DateTime due = DateTime.Today.AddMonths(12);
