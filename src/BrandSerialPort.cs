@@ -148,7 +148,8 @@ namespace BRAND
             }
         }
         public override bool IsConnected => Connection.IsOpen;
-        private static int loop = 0;
+        private int loop = 0;
+        private readonly object m_InputLock = new();
 
         public void OnDevInput(object sender, SerialDataReceivedEventArgs e)
         {
@@ -158,31 +159,40 @@ namespace BRAND
             {
                 if (Device == null)
                     return; /* noch kein Device verbunden */
-                // Counts nested entries. Only the outermost call parses, so ParseNewData is not
-                // entered twice at the same time.
-                loop++;
-                if (e.EventType == SerialData.Chars)
+                // The lock lets one event of this port at a time drain and parse, as events arrive on
+                // pool threads. The counter still keeps a nested call on the same thread from parsing.
+                lock (m_InputLock)
                 {
-                    while (port.BytesToRead > 0)
+                    loop++;
+                    try
                     {
-                        try
+                        if (e.EventType == SerialData.Chars)
                         {
-                            byte b = (byte)Connection.ReadByte();
-                            // If the buffer is full, the exception ends draining. Bytes still in
-                            // the port stay there for the next event.
-                            m_DevIn.FiFoWrite(b);
-                        }
-                        catch
-                        {
-                            break;
+                            while (port.BytesToRead > 0)
+                            {
+                                try
+                                {
+                                    byte b = (byte)Connection.ReadByte();
+                                    // If the buffer is full, the exception ends draining. Bytes still in
+                                    // the port stay there for the next event.
+                                    m_DevIn.FiFoWrite(b);
+                                }
+                                catch
+                                {
+                                    break;
+                                }
+                            }
+                            if (loop == 1)
+                                Device.ParseNewData();
+                            else
+                                Console.WriteLine("Loop - Bedingung {0}:", loop);
                         }
                     }
-                    if (loop == 1)
-                        Device.ParseNewData();
-                    else
-                        Console.WriteLine("Loop - Bedingung {0}:", loop);
+                    finally
+                    {
+                        loop--;
+                    }
                 }
-                loop--;
             }
         }
         public void OnDevError(object sender, SerialErrorReceivedEventArgs e)

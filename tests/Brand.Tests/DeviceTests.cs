@@ -2,6 +2,7 @@ using System;
 using System.Collections.Concurrent;
 using System.IO;
 using System.Threading;
+using System.Threading.Tasks;
 using BRAND.StandIn;
 using Xunit;
 using static BRAND.BrandBDivDevice;
@@ -76,6 +77,20 @@ namespace BRAND.Tests
         {
             Assert.True(m_Device.IsConnected);
             Assert.Equal(BrandDevice.DeviceId.DTYP_BDiv, m_Device.DeviceType);
+            using (BDivStandIn secondStandIn = new(m_Port + "0"))
+            {
+                // Two instruments on two ports answer at the same time.
+                BrandBDivDevice second = new(m_Port + "0");
+                Parallel.ForEach(new[] { m_Device, second }, device =>
+                {
+                    for (int i = 0; i < 40; i++)
+                    {
+                        device.GetUCAL(out double ucal);
+                        Assert.Equal(25.0, ucal, 3);
+                    }
+                });
+                second.Disconnect();
+            }
             m_Device.Disconnect();
             Assert.False(m_Device.IsConnected);
 
