@@ -23,9 +23,9 @@ namespace BRAND
         }
         public void FiFoFlush(int size)
         {
-            // An existing array is kept even if size differs. A larger size than the array then
-            // leads to an index error once writes wrap past it.
-            m_buf ??= new byte[size];
+            // An existing array is kept unless the new size needs a larger one.
+            if (m_buf == null || m_buf.Length < size)
+                m_buf = new byte[size];
             m_size = size;
             m_read = m_write = m_count = 0;
         }

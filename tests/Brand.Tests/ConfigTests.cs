@@ -134,6 +134,10 @@ namespace BRAND.Tests
             Assert.Equal(4, fifo.FiFoCount);
             Assert.Equal(new byte[] { 3, 4, 5, 6 }, new[] { fifo.FiFoRead(), fifo.FiFoRead(), fifo.FiFoRead(), fifo.FiFoRead() });
             Assert.ThrowsAny<Exception>(() => fifo.FiFoRead());
+
+            fifo.FiFoFlush(6);
+            fifo.FiFoWrite(new byte[] { 1, 2, 3, 4, 5, 6 }, 6);
+            Assert.Equal(6, fifo.FiFoCount);
         }
     }
 }
