@@ -66,7 +66,7 @@ namespace BRAND
         }
         public void Disconnect()
         {
-            IoPort.CloseConnection();
+            IoPort?.CloseConnection();
         }
         public DeviceId DeviceType => m_Type;
         public bool IsConnected

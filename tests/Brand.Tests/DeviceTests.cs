@@ -95,6 +95,7 @@ namespace BRAND.Tests
             Assert.False(m_Device.IsConnected);
 
             BrandBDivDevice nothing = new();
+            nothing.Disconnect();
             Assert.Equal(BrandPort.OpenError.ERR_PORT, nothing.Connect("COM99"));
             Assert.False(nothing.IsConnected);
         }
