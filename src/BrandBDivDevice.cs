@@ -307,6 +307,7 @@ public class BrandBDivDevice : BrandDevice
 
 					case (int) BDivCodes.GET_UNDO_VOLUME:
 						m_UndoVolume = ReadGetArgument(In.Arguments, 4, 0);
+						m_EvtArgs.dValue = m_UndoVolume / 1000.0;
 						Console.WriteLine("Undo Volumen: {0}", m_UndoVolume);
 						break;
 

@@ -182,6 +182,7 @@ namespace BRAND.Tests
             m_Device.WaitReady();
             m_Device.GetUndoVolume(out double undo);
             Assert.Equal(0.5, undo, 3);
+            Assert.Equal(0.5, Next(BDivCallback.CB_UndoVolume).dValue, 3);
             m_Device.GetTitrationVolume(out volume);
             Assert.Equal(0.0, volume);
         }
