@@ -611,7 +611,7 @@ public class BrandBDivDevice : BrandDevice
 			}
 			catch
 			{
-				break;
+				ParserError(DeviceError.ERR_UNKNOWN);
 			}
 		}
 	}
