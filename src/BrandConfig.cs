@@ -93,7 +93,7 @@ namespace BRAND
             }
             if (File.Exists(m_PathAndName))
             {
-                StreamReader reader = new(m_PathAndName);
+                using StreamReader reader = new(m_PathAndName);
                 string line = reader.ReadLine();
                 if (line != BDivCfg.EvmHeader)
                 {
@@ -152,7 +152,7 @@ namespace BRAND
                     m_CfgError = "Konfiguration ist nicht definiert";
                     return false;
                 }
-                StreamWriter writer = new(PathAndName, false);
+                using StreamWriter writer = new(PathAndName, false);
                 writer.WriteLine(BDivCfg.EvmHeader);
                 writer.WriteLine(m_EvmFlags.ToString());
                 for (int index = 0; index < m_BDivCfgs.Length; index++)
