@@ -159,8 +159,9 @@ namespace BRAND
             {
                 if (Device == null)
                     return; /* noch kein Device verbunden */
-                // The lock lets one event of this port at a time drain and parse, as events arrive on
-                // pool threads. The counter still keeps a nested call on the same thread from parsing.
+                // Events arrive on pool threads: the lock lets one event of this port at a time
+                // drain and parse. The counter still keeps a nested call on the same thread from
+                // parsing.
                 lock (m_InputLock)
                 {
                     loop++;
@@ -173,8 +174,8 @@ namespace BRAND
                                 try
                                 {
                                     byte b = (byte)Connection.ReadByte();
-                                    // If the buffer is full, the exception ends draining. Bytes still in
-                                    // the port stay there for the next event.
+                                    // If the buffer is full, the exception ends draining.
+                                    // Bytes still in the port stay there for the next event.
                                     m_DevIn.FiFoWrite(b);
                                 }
                                 catch
