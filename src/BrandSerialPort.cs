@@ -153,9 +153,7 @@ namespace BRAND
 
         public void OnDevInput(object sender, SerialDataReceivedEventArgs e)
         {
-            // Both "is not" negations cancel out: the body runs only when the sender is a
-            // SerialPort.
-            if (!(sender is not SerialPort port))
+            if (sender is SerialPort port)
             {
                 if (Device == null)
                     return; /* noch kein Device verbunden */
