@@ -435,7 +435,7 @@ public class BrandBDivDevice : BrandDevice
 	}
 
 	/// <summary>
-	/// Leaves m_Error at 1012. The next WaitReady returns false once and then clears it.
+	/// Leaves m_Error at ERR_INT_RS232. The next WaitReady returns false once and then clears it.
 	/// </summary>
 	internal void ParserError(DeviceError e)
 	{
@@ -444,12 +444,12 @@ public class BrandBDivDevice : BrandDevice
 		ParserReset(DevIn);
 		ParserReset(DevEvent);
 
-		m_Error = 1012;
+		m_Error = (ushort) DeviceError.ERR_INT_RS232;
 		m_isBusy = false;
 	}
 
 	/// <summary>
-	/// Called by the port watchdog. It resets both parsers and leaves error 1002 for WaitReady to
+	/// Called by the port watchdog. It resets both parsers and leaves ERR_TIMEOUT for WaitReady to
 	/// report.
 	/// </summary>
 	public override void Timeout()
@@ -459,7 +459,7 @@ public class BrandBDivDevice : BrandDevice
 
 		ParserReset(DevIn);
 		ParserReset(DevEvent);
-		m_Error = 1002;
+		m_Error = (ushort) DeviceError.ERR_TIMEOUT;
 		m_isBusy = false;
 	}
 
