@@ -466,7 +466,7 @@ public class BrandBDivDevice : BrandDevice
 	public void Parse1Byte(byte b)
 	{
 		// bedingungsloses Abbrechen des Parsens
-		if(b == 0x99)
+		if(b == (byte) BrandPort.PtkByte.RST)
 		{
 			m_isBusy = true;
 			ParserReset(DevIn);
@@ -477,7 +477,7 @@ public class BrandBDivDevice : BrandDevice
 		}
 
 		// Check Event eröffnet
-		if(b == 0x92)
+		if(b == (byte) BrandPort.PtkByte.EVT)
 		{
 			fEVENT = true;
 			ParserReset(DevEvent);    // Eventdaten werden komplett geparst
@@ -510,7 +510,7 @@ public class BrandBDivDevice : BrandDevice
 			}
 			else //'!alle anderen Bytes zwischen STX und ETX
 			{
-				if(b == 0x03)  // ETX
+				if(b == (byte) BrandPort.PtkByte.ETX)
 				{
 					In.fETX = true;
 					return;
@@ -543,7 +543,7 @@ public class BrandBDivDevice : BrandDevice
 		}
 		else	// '! STX outside
 		{
-			if(b == 0x02)  // STX
+			if(b == (byte) BrandPort.PtkByte.STX)
 			{
 				In.fSTX = true;
 				// A block that follows an ACK is treated as a GET reply. Any other block is taken
@@ -551,7 +551,7 @@ public class BrandBDivDevice : BrandDevice
 				if(In.fACK) In.Reply = ReplyType.REPLY_GET; else In.Reply = ReplyType.REPLY_EVENT;
 			}
 			else
-				if(b == 0x87)  // RDY
+				if(b == (byte) BrandPort.PtkByte.RDY)
 				{
 					Console.WriteLine(" RDY angekommen");
 					ParserReset(In);
@@ -576,7 +576,7 @@ public class BrandBDivDevice : BrandDevice
 					switch(b)
 					{
 						//Antwort auf 2x ETX empfangen
-						case 0x06:
+						case (byte) BrandPort.PtkByte.ACK:
 							ParserReset(DevIn);
 							Console.WriteLine(" ACK angekommen");
 							// After ACK the device still owes a RDY. The watchdog is armed with
@@ -590,7 +590,7 @@ public class BrandBDivDevice : BrandDevice
 							break;
 
 						//Antwort nicht erkannt
-						case 0x15:
+						case (byte) BrandPort.PtkByte.NAK:
 							Console.WriteLine(" NAK angekommen");
 							ParserReset(DevIn);
 							ParserError(DeviceError.ERR_NAK);
@@ -639,9 +639,9 @@ public class BrandBDivDevice : BrandDevice
 		m_TimeOutRDY = toms; //analog Timeout für RDY
 		m_CmdCode = Code;
     
-		buffer[i++] = 0x99;
-		buffer[i++] = 0x04;
-		buffer[i++] = 0x02;
+		buffer[i++] = (byte) BrandPort.PtkByte.RST;
+		buffer[i++] = (byte) BrandPort.PtkByte.EOT;
+		buffer[i++] = (byte) BrandPort.PtkByte.STX;
 		// Command code goes out as exactly three ASCII digits, hundreds first; e.g. 113 becomes
 		// '1','1','3'. Codes above 999 would produce a non-digit first character.
 		buffer[i++] = (byte) (c / 100 + '0');
@@ -665,7 +665,7 @@ public class BrandBDivDevice : BrandDevice
 		{
 			cs = (byte) (cs ^ buffer[k]);
 		}
-		buffer[i++] = 0x03;
+		buffer[i++] = (byte) BrandPort.PtkByte.ETX;
 		buffer[i++] = cs;
 
 		IoPort.SendToDevice(buffer, i, toms);
@@ -692,8 +692,8 @@ public class BrandBDivDevice : BrandDevice
 		m_TimeOutRDY = toms; //analog Timeout für RDY
 		m_CmdCode = Code;
 
-		buffer[i++] = 0x99;
-		buffer[i++] = 0x04;
+		buffer[i++] = (byte) BrandPort.PtkByte.RST;
+		buffer[i++] = (byte) BrandPort.PtkByte.EOT;
 		buffer[i++] = (byte) (c / 100 + '0');
 		c %= 100;
 		buffer[i++] = (byte) (c / 10 + '0');
@@ -701,7 +701,7 @@ public class BrandBDivDevice : BrandDevice
 		buffer[i++] = (byte) (c + '0');
 		// A GET frame has no STX, ETX or check byte. The code digits are followed by a single
 		// 0x05.
-		buffer[i++] = 0x05;
+		buffer[i++] = (byte) BrandPort.PtkByte.ENQ;
 
 		IoPort.SendToDevice(buffer, i, toms);
 		return 0;
