@@ -229,9 +229,8 @@ public class BrandBDivDevice : BrandDevice
 	{
 		int i;
 		uint u;
-		var r = In.Reply;
 
-		switch(r)
+		switch(In.Reply)
 		{
 			case ReplyType.REPLY_SET:
 				m_EvtArgs.EventType = BDivCallback.CB_SettingDone;
@@ -285,10 +284,10 @@ public class BrandBDivDevice : BrandDevice
 								m_EvtArgs.dValue = (double) m_ServiceCAL / 1000 + m_Nennvolumen;
 								break;
 							case BDivCallback.CB_AutoPowerOffTime:
-								m_EvtArgs.dValue = (double) m_APO;
+								m_EvtArgs.dValue = m_APO;
 								break;
 							case BDivCallback.CB_GoodLaboratoryPraxis:
-								m_EvtArgs.sValue = (string) m_GLPm.ToString() + "-" + Convert.ToString(m_GLPy);
+								m_EvtArgs.sValue = m_GLPm.ToString() + "-" + Convert.ToString(m_GLPy);
 								break;
 							case BDivCallback.CB_Lifespan:
 								m_EvtArgs.dValue = m_Lifespan;
@@ -338,8 +337,6 @@ public class BrandBDivDevice : BrandDevice
 
 					case (int) BDivCodes.GET_ROM_DATA:
 						var SerNum = new StringBuilder(40);
-						i = 4;
-						SerNum.Remove (0, SerNum.Length);
 						for(i = 0; i < 10; i++)
 						{
 							if((u = ReadGetArgument(In.Arguments, 1, i + 4)) == 0xff) break;
@@ -842,29 +839,25 @@ public class BrandBDivDevice : BrandDevice
 
 	public bool SetDblClick()
 	{
-		string toStr = "";
-		OutportSetCommand((ushort) BDivCodes.SET_DBL_CLICK, 3000, toStr);
+		OutportSetCommand((ushort) BDivCodes.SET_DBL_CLICK, 3000, "");
 		return true;
 	}
 
 	public bool SetKeys()
 	{
-		string toStr = "";
-		OutportSetCommand((ushort) BDivCodes.SET_KEYS, toStr);
+		OutportSetCommand((ushort) BDivCodes.SET_KEYS, "");
 		return true;
 	}
 
 	public bool SetPassThru()
 	{
-		string toStr = "";
-		OutportSetCommand((ushort) BDivCodes.SET_PASS_THRU, 200, toStr);
+		OutportSetCommand((ushort) BDivCodes.SET_PASS_THRU, 200, "");
 		return true;
 	}
 
 	public bool SetAdjustWAM()
 	{
-		string toStr = "";
-		OutportSetCommand((ushort) BDivCodes.SET_ADJUST_WAM, 60000, toStr);
+		OutportSetCommand((ushort) BDivCodes.SET_ADJUST_WAM, 60000, "");
 		return true;
 	}
 
@@ -1007,8 +1000,7 @@ public class BrandBDivDevice : BrandDevice
 
 	public bool SetClearAcknowledge()
 	{
-		string toStr = "";
-		OutportSetCommand((ushort) BDivCodes.SET_RS232_RESET, toStr);
+		OutportSetCommand((ushort) BDivCodes.SET_RS232_RESET, "");
 		return true;
 	}
 
@@ -1081,7 +1073,7 @@ public class BrandBDivDevice : BrandDevice
 	{
 		GetTitrationVolume();
 		WaitReady();
-		Volume = (double) m_ActualVolume/1000.0;
+		Volume = m_ActualVolume/1000.0;
 	}
 
 	public  void GetSerialNumber()
@@ -1311,8 +1303,8 @@ public BDivConstants Constants
 			m_Constants.HystDown	= m_HystDown;
 			m_Constants.HystUp      = m_HystUp;
 			m_Constants.HystRem		= m_HystRem;
-			m_Constants.FwAAE		= "V" + m_FwAAE_main.ToString() + "." + m_FwAAE_sub.ToString("D2");;
-			m_Constants.FwWAM		= "V" + m_FwWAM_main.ToString() + "." + m_FwWAM_sub.ToString("D2");;
+			m_Constants.FwAAE		= "V" + m_FwAAE_main.ToString() + "." + m_FwAAE_sub.ToString("D2");
+			m_Constants.FwWAM		= "V" + m_FwWAM_main.ToString() + "." + m_FwWAM_sub.ToString("D2");
 			m_Constants.NVml		= "NV" + m_Nennvolumen.ToString();
 			m_Constants.APOmin		= m_APO;
 			// Nominal volume divided by 25 maps 25, 50 and 100 to indices 1, 2 and 4, and 10 to 0.
@@ -1323,14 +1315,14 @@ public BDivConstants Constants
 			m_Constants.GLPy		= m_GLPy;
 			m_Constants.BCalDate	= m_BCalDate;
 			m_Constants.GLPm0		= m_GLPm0;
-			m_Constants.GLPy0		= (short) (m_GLPy0 + (int) 2000);
+			m_Constants.GLPy0		= (short) (m_GLPy0 + 2000);
 			m_Constants.SerialNumber= m_SerialNumber;
 			m_Constants.PANumber	= m_PANumber;
 			m_Constants.Lifespan	= m_Lifespan;
 			// The factory value goes into BCAL and the service value into FCAL.
-			m_Constants.BCAL		= (double) m_FactoryCAL/1000.0 + (double) m_Nennvolumen;
-			m_Constants.UCAL		= (double) m_UserCAL/1000.0 + (double) m_Nennvolumen;;
-			m_Constants.FCAL		= (double) m_ServiceCAL/1000.0 + (double) m_Nennvolumen;
+			m_Constants.BCAL		= m_FactoryCAL/1000.0 + m_Nennvolumen;
+			m_Constants.UCAL		= m_UserCAL/1000.0 + m_Nennvolumen;
+			m_Constants.FCAL		= m_ServiceCAL/1000.0 + m_Nennvolumen;
 			return(m_Constants);
 		}
 	}
