@@ -88,7 +88,7 @@ namespace BRAND
                 if (!directory.Exists)
                     directory.Create();
                 StreamWriter writer = new(m_PathAndName);
-                writer.WriteLine("BRAND - Environment V1.00");
+                writer.WriteLine(BDivCfg.EvmHeader);
                 writer.Close();
             }
             if (File.Exists(m_PathAndName))
