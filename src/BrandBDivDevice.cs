@@ -336,29 +336,29 @@ public class BrandBDivDevice : BrandDevice
 						break;
 
 					case (int) BDivCodes.GET_ROM_DATA:
-						var SerNum = new StringBuilder(40);
+						var text = new StringBuilder(40);
 						for(i = 0; i < 10; i++)
 						{
 							if((u = ReadGetArgument(In.Arguments, 1, i + 4)) == 0xff) break;
-							SerNum.Append(Convert.ToChar(u)); 
+							text.Append(Convert.ToChar(u)); 
 						}
 						// A 0xFF byte ends each field. Trailing NULs and 'ÿ' (U+00FF) are trimmed
 						// as well.
-						m_SerialNumber = SerNum.ToString().TrimEnd('\0', 'ÿ');
-						SerNum.Remove (0, SerNum.Length);
+						m_SerialNumber = text.ToString().TrimEnd('\0', 'ÿ');
+						text.Remove (0, text.Length);
 						for(i = 0; i < 10; i++)
 						{
 							if((u = ReadGetArgument(In.Arguments, 1, i + 14)) == 0xff) break;
-							SerNum.Append(Convert.ToChar(u)); 
+							text.Append(Convert.ToChar(u)); 
 						}
-						m_PANumber = SerNum.ToString().TrimEnd('\0', 'ÿ');
-						SerNum.Remove (0, SerNum.Length);
+						m_PANumber = text.ToString().TrimEnd('\0', 'ÿ');
+						text.Remove (0, text.Length);
 						for(i = 0; i < 12; i++)
 						{
 							if((u = ReadGetArgument(In.Arguments, 1, i + 24)) == 0xff) break;
-							SerNum.Append(Convert.ToChar(u)); 
+							text.Append(Convert.ToChar(u)); 
 						}
-						m_BCalDate = SerNum.ToString();
+						m_BCalDate = text.ToString();
 						m_GLPm0 = (short) ReadGetArgument(In.Arguments,1,2);
 						m_GLPy0 = (short) ReadGetArgument(In.Arguments,1,3);
 						m_EvtArgs.EventType = m_BDivCallback;
@@ -1098,13 +1098,13 @@ public class BrandBDivDevice : BrandDevice
 		OutportGetCommand((ushort) BDivCodes.GET_PISTON, 1000);
 	}
 
-	public void GetSensorPiston(out string SerNum)
+	public void GetSensorPiston(out string SensorPiston)
 	{
 		GetSensorPiston();
 		if(WaitReady())
-			SerNum = m_EvtArgs.sValue;
+			SensorPiston = m_EvtArgs.sValue;
 		else
-			SerNum = "";
+			SensorPiston = "";
 	}
 
 	public void GetUCAL()
