@@ -128,7 +128,7 @@ namespace BRAND
                 try
                 {
                     byte c = IoPort.m_DevIn.FiFoRead();
-                    Console.WriteLine((int)c);
+                    Console.WriteLine(c);
                 }
                 catch
                 {
