@@ -7,6 +7,8 @@ namespace BRAND.StandIn
 {
     internal static class Program
     {
+        const string Usage = "dispense N | zero | menu ID VALUE | off | on";
+
         static void Main(string[] args)
         {
             string port = args.Length > 0 ? args[0] : "COM7";
@@ -27,12 +29,12 @@ namespace BRAND.StandIn
                         case "menu": standIn.Menu(int.Parse(words[1]), int.Parse(words[2])); break;
                         case "off": standIn.Off(); break;
                         case "on": standIn.On(); break;
-                        default: Console.WriteLine("dispense N | zero | menu ID VALUE | off | on"); break;
+                        default: Console.WriteLine(Usage); break;
                     }
                 }
                 catch (Exception ex) when (ex is FormatException || ex is IndexOutOfRangeException || ex is OverflowException)
                 {
-                    Console.WriteLine("dispense N | zero | menu ID VALUE | off | on");
+                    Console.WriteLine(Usage);
                 }
             }
             // Ende der Eingabe: weiter bedienen, bis der Prozess beendet wird.
